@@ -12,7 +12,7 @@ using Microsoft.Win32;
 namespace LoneCue {
     /// <summary>LoneCue Beta Worker backend client for the setup app.</summary>
     internal static class Backend {
-        internal const string Url = "https://lonecue-api.example";
+        internal static readonly string Url = Environment.GetEnvironmentVariable("LONECUE_API") ?? "https://lonecue-api.example";
         internal const string GeminiModels = "https://lonecue-api.example/v1beta/models/";
         internal const string FishTts = "https://lonecue-api.example/v1/tts";
         internal const string TokenName = "BetaToken";

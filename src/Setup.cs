@@ -211,7 +211,7 @@ namespace LoneCue
 
             static async Task<Manifest> GetManifest(string token)
             {
-                using (var request = new HttpRequestMessage(HttpMethod.Get, "https://api.lonecue.example/v1/update"))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, Backend.Url + "/v1/update"))
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
                 {
                     request.Headers.Add("x-goog-api-key", token);
@@ -227,7 +227,7 @@ namespace LoneCue
 
             async Task Download(string token, Manifest manifest, string zip)
             {
-                using (var request = new HttpRequestMessage(HttpMethod.Get, "https://api.lonecue.example/v1/update/download"))
+                using (var request = new HttpRequestMessage(HttpMethod.Get, Backend.Url + "/v1/update/download"))
                 {
                     request.Headers.Add("x-goog-api-key", token);
                     // Headers are read first and the body is streamed to disk, not buffered in
