@@ -37,7 +37,7 @@ namespace LoneCue {
         /// <summary>
         /// Either letter case and surrounding whitespace are accepted.
         /// </summary>
-        static readonly Regex Invite = new Regex(@"^\s*LC-[A-Za-z0-9]{4}-[A-Za-z0-9]{4}-[A-Za-z0-9]{4}\s*$");
+        static readonly Regex Invite = new Regex(@"^\s*LC-[A-Za-z0-9]{4}-[A-Za-z0-9]{4}-[A-Za-z0-9]{4}\s*$", RegexOptions.IgnoreCase);
         static readonly HttpClient Client = NewClient(TimeSpan.FromSeconds(20));
 
         internal static string Redeem(string code) {
