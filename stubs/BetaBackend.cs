@@ -22,10 +22,12 @@ namespace LoneCue.Stubs {
         static readonly HashSet<string> Tokens = new HashSet<string>();
         static readonly Dictionary<string, List<DateTime>> Failures = new Dictionary<string, List<DateTime>>();
         static string version, package, sha256, signature;
+        static long size;
 
         static void Main(string[] args) {
             version = args[1];
             package = args[2];
+            size = new FileInfo(package).Length;
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(package))
                 sha256 = string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
@@ -59,20 +61,18 @@ namespace LoneCue.Stubs {
             bool issued = Tokens.Contains(request.Headers["x-goog-api-key"] ?? "");
             if (route == "GET /v1/me") {
                 response.StatusCode = issued ? 200 : 401;
-            } else if (route == "GET /v1/update" || route == "GET /v1/update/download") {
-                if (!issued) { response.StatusCode = 401; return; }
-                if (route == "GET /v1/update")
-                    Send(response, 200, new Dictionary<string, object> {
-                        { "version", version }, { "sha256", sha256 },
-                        { "size", new FileInfo(package).Length }, { "signature", signature } });
-                else {
-                    response.ContentType = "application/zip";
-                    response.ContentLength64 = new FileInfo(package).Length;
-                    using (var file = File.OpenRead(package))
-                        file.CopyTo(response.OutputStream);
-                }
-            } else {
+            } else if (route != "GET /v1/update" && route != "GET /v1/update/download") {
                 response.StatusCode = 404;
+            } else if (!issued) {
+                response.StatusCode = 401;
+            } else if (route == "GET /v1/update") {
+                Send(response, 200, new Dictionary<string, object> {
+                    { "version", version }, { "sha256", sha256 }, { "size", size }, { "signature", signature } });
+            } else {
+                response.ContentType = "application/zip";
+                response.ContentLength64 = size;
+                using (var file = File.OpenRead(package))
+                    file.CopyTo(response.OutputStream);
             }
         }
 

@@ -30,7 +30,7 @@ namespace LoneCue.Tests
         static readonly int Port = FreePort();
         static readonly Type Setup = typeof(Backend).Assembly.GetType("LoneCue.Setup");
         static readonly Type SetupForm = Setup.GetNestedType("SetupForm", BindingFlags.NonPublic);
-        static readonly string Package;
+        static readonly string Package, PackageHash;
 
         // The program's static fields read these once, so they are set before its types are touched.
         static JobTests()
@@ -39,6 +39,7 @@ namespace LoneCue.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
             WindowsFormsSynchronizationContext.AutoInstall = false;
             Package = Zip(Needed.Concat(new[] { "Lang/" }).ToArray());
+            PackageHash = Hash(Package);
         }
 
         [Fact]
@@ -50,7 +51,7 @@ namespace LoneCue.Tests
             // No stand-in listens: a code that got past the check would end at the connection message.
             Assert.Equal("Код выглядит так: LC-XXXX-XXXX-XXXX.", Run(form, ""));
             Assert.Equal("Код выглядит так: LC-XXXX-XXXX-XXXX.", Run(form, "LC-AB12-CD34-EF5"));
-            Assert.StartsWith("Не удалось связаться", Run(form, " lc-ab12-cd34-ef56 "));
+            Assert.Equal(NoConnection, Run(form, " lc-ab12-cd34-ef56 "));
         }
 
         [Fact]
@@ -97,15 +98,15 @@ namespace LoneCue.Tests
             {
                 var served = Call(SetupForm, "GetManifest", Backend.Redeem(Invite));
                 Func<string, object> value = name => served.GetType().GetProperty(name).GetValue(served);
-                Assert.Equal(Hash(Package), value("sha256"));
+                Assert.Equal(PackageHash, value("sha256"));
                 Assert.False(UpdateSignature.Verify((string)value("version"), (string)value("sha256"), (long)value("size"), (string)value("signature")));
                 Assert.Equal("На сервере пока нет версии для установки (HTTP 401).",
                     Fails(() => Call(SetupForm, "GetManifest", "lcb_not-issued")));
             }
-            Assert.False(UpdateSignature.Verify("1.4.0", Hash(Package), 1, "not Base64!"));
+            Assert.False(UpdateSignature.Verify("1.4.0", PackageHash, 1, "not Base64!"));
             var wrong = new byte[384];
             new Random(7).NextBytes(wrong);
-            Assert.False(UpdateSignature.Verify("1.4.0", Hash(Package), 1, Convert.ToBase64String(wrong)));
+            Assert.False(UpdateSignature.Verify("1.4.0", PackageHash, 1, Convert.ToBase64String(wrong)));
         }
 
         [Fact]
@@ -117,13 +118,13 @@ namespace LoneCue.Tests
                 long size = new FileInfo(Package).Length;
                 var form = NewForm();
                 string zip = Path.Combine(Data, Guid.NewGuid() + ".zip");
-                Call(form, "Download", token, Manifest(Hash(Package), size), zip);
+                Call(form, "Download", token, Manifest(PackageHash, size), zip);
                 Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(zip));
                 Assert.Equal(1000, Field<ProgressBar>(form, "progress").Value);
                 Assert.Equal("Размер загрузки не совпал.",
-                    Fails(() => Call(form, "Download", token, Manifest(Hash(Package), size - 1), zip + "1")));
+                    Fails(() => Call(form, "Download", token, Manifest(PackageHash, size - 1), zip + "1")));
                 Assert.Equal("Загрузка оборвалась. Попробуй ещё раз.",
-                    Fails(() => Call(form, "Download", token, Manifest(Hash(Package), size + 1), zip + "2")));
+                    Fails(() => Call(form, "Download", token, Manifest(PackageHash, size + 1), zip + "2")));
             }
         }
 
@@ -131,7 +132,7 @@ namespace LoneCue.Tests
         public void Job7_UnpackChecksTheHashTheEntriesAndTheNeededFiles()
         {
             string staging = Folder("Staging");
-            Call(SetupForm, "Unpack", Package, Manifest(Hash(Package).ToUpperInvariant(), 0));
+            Call(SetupForm, "Unpack", Package, Manifest(PackageHash.ToUpperInvariant(), 0));
             Assert.True(File.Exists(Path.Combine(staging, "WebView2Loader.dll")) && Directory.Exists(Path.Combine(staging, "Lang")));
 
             Assert.StartsWith("Скачанные файлы не прошли проверку.", Fails(() => Call(SetupForm, "Unpack", Package, Manifest("00", 0))));
