@@ -95,15 +95,15 @@ namespace LoneCue {
             string board = "";
             // The 64-bit view makes a 32-bit process read the native SOFTWARE hive rather than its
             // redirected copy, so both builds produce the same fingerprint.
-            using (var bios = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
-                using (var crypto = bios.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
+            using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)) {
+                using (var crypto = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography")) {
                     if (crypto != null)
                         guid = Convert.ToString(crypto.GetValue("MachineGuid", ""));
                 }
-                using (var system = bios.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS")) {
-                    if (system != null)
-                        board = Convert.ToString(system.GetValue("BaseBoardManufacturer", "")) + "|" +
-                                Convert.ToString(system.GetValue("BaseBoardProduct", ""));
+                using (var bios = localMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS")) {
+                    if (bios != null)
+                        board = Convert.ToString(bios.GetValue("BaseBoardManufacturer", "")) + "|" +
+                                Convert.ToString(bios.GetValue("BaseBoardProduct", ""));
                 }
             }
             // Without MachineGuid, the machine name stands in, so renaming the computer changes
