@@ -179,8 +179,7 @@ namespace LoneCue
                     string exe = Path.Combine(InstallFolder, "LoneCue.exe");
                     MakeShortcuts(exe);
                     Say("Готово! Запускаю LoneCue " + manifest.version + "…");
-                    var start = new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = InstallFolder };
-                    Process.Start(start);
+                    Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true, WorkingDirectory = InstallFolder });
                     // This is cleared before Close, or the FormClosing handler would cancel the
                     // close.
                     busy = false;
@@ -219,8 +218,7 @@ namespace LoneCue
                     {
                         if (!response.IsSuccessStatusCode)
                             throw new InvalidDataException("На сервере пока нет версии для установки (HTTP " + (int)response.StatusCode + ").");
-                        var json = new JavaScriptSerializer().Deserialize<Manifest>(await response.Content.ReadAsStringAsync());
-                        return json;
+                        return new JavaScriptSerializer().Deserialize<Manifest>(await response.Content.ReadAsStringAsync());
                     }
                 }
             }
