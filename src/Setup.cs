@@ -346,7 +346,7 @@ namespace LoneCue
                 // DataProtectionScope.CurrentUser means only the same Windows user can unprotect
                 // the stored bytes. The value is written as binary.
                 using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\LoneCue"))
-                    key.SetValue("BetaToken", ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
+                    key.SetValue(Backend.TokenName, ProtectedData.Protect(Encoding.UTF8.GetBytes(token), null, DataProtectionScope.CurrentUser));
             }
         }
     }
